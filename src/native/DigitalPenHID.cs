@@ -278,6 +278,7 @@ namespace DrateRo.HID {
 
         public void GetPenData (string penserial) {
             this.SetPenHoverMode(false, penserial);
+            getPenData(digitalPenHIDPtr, penserial);
         }
 
         public ERROR_CODE Start () {

@@ -1,7 +1,7 @@
 /* Stand-in for the pen maker's SDK, DrateRo.dll, and for the pen that it drives over HID.
  * It is not the SDK: it is written from DigitalPenHID's own declarations, so that the
- * library's code can run here. Its licence check always refuses. The pen side, penSend and
- * penHoverMode, is called only by tests and tries, in place of a real pen. */
+ * library's code can run here. Its licence check always refuses. The pen side, penSend,
+ * penHoverMode and penDataRequests, is called only by tests and tries, in place of a real pen. */
 #include <stdlib.h>
 #include <string.h>
 #include <sys/time.h>
@@ -17,7 +17,7 @@ typedef void (*level_fn) (unsigned long long time, const char *penSerial, int pe
 
 struct pen {
     char serial[64];
-    int type, hoverMode;
+    int type, hoverMode, dataRequests;
     unsigned char batteryCapacity, memoryFillLevel;
 };
 
@@ -125,6 +125,13 @@ void getMemoryFillLevel (struct sdk *p, const char *serial) {
     }
 }
 
+void getPenData (struct sdk *p, const char *serial) {
+    struct pen *pen = findPen(p, serial);
+    if (pen) {
+        ++pen->dataRequests;
+    }
+}
+
 /* The pen side: one message of words split by spaces, delivered at once on the caller's thread. */
 void penSend (const char *message) {
     char text[512], *w[MAX_WORDS] = { 0 }, *rest = text;
@@ -144,6 +151,7 @@ void penSend (const char *message) {
             pen = &p->pens[p->penCount++];
             strncpy(pen->serial, w[1], sizeof pen->serial - 1);
             pen->hoverMode = 0;
+            pen->dataRequests = 0;
         }
         if (!pen) {
             return;
@@ -186,4 +194,10 @@ void penSend (const char *message) {
 int penHoverMode (const char *serial) {
     struct pen *pen = findPen(latest, serial);
     return pen ? pen->hoverMode : -1;
+}
+
+/* How many times its data was asked for since that pen connected; -1 for no such pen. */
+int penDataRequests (const char *serial) {
+    struct pen *pen = findPen(latest, serial);
+    return pen ? pen->dataRequests : -1;
 }

@@ -17,6 +17,8 @@ namespace DrateRo.HID.Tests {
         private static extern void penSend (string message);
         [DllImport("DrateRo.dll", CallingConvention=CallingConvention.Cdecl)]
         private static extern int penHoverMode (string serial);
+        [DllImport("DrateRo.dll", CallingConvention=CallingConvention.Cdecl)]
+        private static extern int penDataRequests (string serial);
 
         readonly PenFixture fixture;
         readonly DigitalPenHID pen;
@@ -88,12 +90,13 @@ namespace DrateRo.HID.Tests {
         }
 
         [Fact]
-        public void SetPenHoverModeTurnsHoverOnAndGetPenDataTurnsItOff () {
+        public void SetPenHoverModeTurnsHoverOnAndGetPenDataTurnsItOffAndAsksForTheData () {
             penSend("connect P6 1 70 10");
             pen.SetPenHoverMode(true, "P6");
             Assert.Equal(1, penHoverMode("P6"));
             pen.GetPenData("P6");
             Assert.Equal(0, penHoverMode("P6"));
+            Assert.Equal(1, penDataRequests("P6"));
         }
 
         [Fact]
