@@ -297,11 +297,11 @@ namespace DrateRo.HID {
             // Register cs Event Handler to cpp method
             setDpHandlers();
 
-            int ret = startPen(digitalPenHIDPtr);
-            if (0 == ret) {
+            ERROR_CODE ret = (ERROR_CODE)startPen(digitalPenHIDPtr);
+            if (ERROR_CODE.ERROR_OK == ret) {
                 unLoad = false;
             }
-            return (ERROR_CODE)ret;
+            return ret;
         }
 
         public void Stop () {
