@@ -149,9 +149,8 @@ void penSend (const char *message) {
     if (strcmp(w[0], "connect") == 0 && n >= 5) {
         if (!pen && p->penCount < MAX_PENS) {
             pen = &p->pens[p->penCount++];
+            memset(pen, 0, sizeof *pen);
             strncpy(pen->serial, w[1], sizeof pen->serial - 1);
-            pen->hoverMode = 0;
-            pen->dataRequests = 0;
         }
         if (!pen) {
             return;
